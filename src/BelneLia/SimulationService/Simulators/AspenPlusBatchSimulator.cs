@@ -9,7 +9,6 @@ using BelneLia.SimulationService.DiagnosticTools;
 using BelneLia.SimulationService.DiagnosticTools.Utils;
 using BelneLia.SimulationService.Entities;
 using BelneLia.SimulationService.Extraction;
-using BelneLia.SimulationService.Common.Utils;
 using BelneLia.SimulationService.Extraction.Input;
 using BelneLia.SimulationService.Simulators.AspenPlus;
 

@@ -6,27 +6,6 @@ using BelneLia.SimulationService.DiagnosticTools.Utils;
 
 namespace BelneLia.SimulationService.Simulators.AspenPlus
 {
-	interface IAspenPlusEngine
-	{
-		Result<APResult> RunEngine(string inputFilePath);
-		void Kill();
-        bool SupportsEditRun { get; }
-        int InstanceId { get; }
-    }
-
-	internal class APResult
-	{
-		public APResult(string adsFilePath, string sumFilePath)
-		{
-			AdsFilePath = adsFilePath;
-			SumFilePath = sumFilePath;
-		}
-
-		public string AdsFilePath { get; set; }
-		public string SumFilePath { get; set; }
-	}
-
-
 	internal class AspenPlusEngine : AspenPlusEngineBase, IAspenPlusEngine
 	{
         /// <summary>

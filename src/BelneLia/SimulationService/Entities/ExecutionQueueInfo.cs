@@ -1,0 +1,9 @@
+namespace BelneLia.SimulationService.Entities
+{
+    /// <summary>
+    /// A request waiting in an execution sequence.
+    /// </summary>
+    public class ExecutionQueueInfo
+    {
+    }
+}
