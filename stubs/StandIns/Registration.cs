@@ -24,6 +24,7 @@ namespace BelneLia.StandIns
             using (var aplus = localMachine.CreateSubKey(@"Software\BelneLia\Aspen Plus\" + Version + @"\aplus"))
             {
                 aplus.SetValue("asptop", asptop);
+                aplus.Flush();
             }
         }
 
@@ -32,6 +33,8 @@ namespace BelneLia.StandIns
             using (var key = root.CreateSubKey(subKey))
             {
                 key.SetValue("", value);
+                // Written now: Mono would write it later, while others may be reading the file.
+                key.Flush();
             }
         }
     }

@@ -173,13 +173,13 @@ namespace BelneLia.SimulationService.Extraction
         }
 
         /// <summary>
-        /// Only the first run's values are sampled. The contrast exports run only when the editor
-        /// cannot yet change these values, and the lock keeps concurrent callers from contrasting
-        /// the same case twice.
+        /// Only the first run's values are sampled, on a copy, since contrasting redraws them. The
+        /// contrast exports run only when the editor cannot yet change these values, and the lock
+        /// keeps concurrent callers from contrasting the same case twice.
         /// </summary>
         public InputEditor GetEditableInput(IEnumerable<Run> runs)
         {
-            var sampleVariableValues = ContrastInputHelper.GetVariableValuesFromRuns(runs);
+            var sampleVariableValues = ContrastInputHelper.MakeVarValuesCopy(ContrastInputHelper.GetVariableValuesFromRuns(runs));
             lock (InputEditor)
             {
                 DoInputSetupAndRunIfNecessary();

@@ -112,11 +112,16 @@ namespace BelneLia.SimulationService.Simulators
         {
             InteractiveEngine?.Kill();
             // Cancels every outstanding run task so dataflow consumers waiting on them are
-            // released.
-            while (RunCompletedTaskCompletionSources.Count > 0)
+            // released. The batch's own thread may take the last one meanwhile: the empty queue
+            // then throws and is ignored.
+            try
             {
-                RunCompletedTaskCompletionSources.Dequeue().SetCanceled();
+                while (RunCompletedTaskCompletionSources.Count > 0)
+                {
+                    RunCompletedTaskCompletionSources.Dequeue().SetCanceled();
+                }
             }
+            catch (InvalidOperationException) { }
             base.Kill();
         }
 
