@@ -41,8 +41,15 @@ namespace BelneLia.StandIns
             }
             var temporaryPath = path + ".tmp";
             File.WriteAllLines(temporaryPath, lines);
-            File.Delete(path);
-            File.Move(temporaryPath, path);
+            // Replace renames over the old file at once: a reader finds one file or the other.
+            if (File.Exists(path))
+            {
+                File.Replace(temporaryPath, path, null);
+            }
+            else
+            {
+                File.Move(temporaryPath, path);
+            }
         }
     }
 }

@@ -9,6 +9,7 @@ using BelneLia.SimulationService.DiagnosticTools;
 using BelneLia.SimulationService.DiagnosticTools.Utils;
 using BelneLia.SimulationService.Entities;
 using BelneLia.SimulationService.Simulators;
+using BelneLia.SimulationService.Simulators.RunnningMethods.Pools;
 using Xunit;
 
 namespace BelneLia.SimulationService.Tests
@@ -151,6 +152,66 @@ namespace BelneLia.SimulationService.Tests
                 Assert.All(posted, p => Assert.True(p.Task.IsCompleted));
                 Assert.All(engines, e => Assert.True(e.WaitForExit(5000)));
                 Assert.Empty(Directory.GetDirectories(Path.GetTempPath(), "IAPmix*").Except(workspacesBefore));
+            }
+        }
+
+        [Fact]
+        public void CleanUpAndDisposeAfterABatchRemoveTheWorkspace()
+        {
+            foreach (var cleanUp in new Action<IBatchSimulator>[] { s => s.CleanUpWorkFiles(), s => s.Dispose() })
+            {
+                var run = SampleCases.Run(1, (Feed1Temp, "30"), (Feed2Flow, "60"));
+                using (var simulator = MakeSimulator())
+                {
+                    Assert.True(simulator.Run(new[] { run }, new Collector().Block).Success);
+                    var workspace = Path.GetDirectoryName(run.GeneratedFileName);
+                    Assert.True(Directory.Exists(workspace));
+
+                    cleanUp(simulator);
+
+                    Assert.False(Directory.Exists(workspace));
+                }
+            }
+        }
+
+        [Fact]
+        public void StoppingARunningMethodAndClosingAPoolEndTheirSimulators()
+        {
+            var diagnostics = new Diagnostics();
+            var ran = MakeSimulator();
+            var idle = MakeSimulator();
+            var run = SampleCases.Run(1, (Feed1Temp, "30"), (Feed2Flow, "60"));
+            Assert.True(ran.Run(new[] { run }, new Collector().Block).Success);
+            var method = new StoppableMethod();
+            method.AllSimulatorsCreated.Add(ran);
+            method.AllSimulatorsCreated.Add(idle);
+
+            method.Stop().Wait();
+
+            Assert.Empty(method.AllSimulatorsCreated);
+            Assert.False(Directory.Exists(Path.GetDirectoryName(run.GeneratedFileName)));
+
+            var pool = new SimpleSimulatorPool();
+            foreach (var simulator in new[] { ran, idle })
+            {
+                simulator.Diagnostics = diagnostics;
+                diagnostics.Track(simulator.ProcessId);
+                pool.Put(simulator);
+            }
+            ISimulator borrowed = null;
+            pool.BorrowSimulator(simulator => borrowed = simulator);
+
+            pool.CloseSimulators();
+
+            Assert.Same(ran, borrowed);
+            Assert.True(ran.IsDisposed && idle.IsDisposed);
+            Assert.Empty(diagnostics.TrackedProcessIds);
+        }
+
+        private sealed class StoppableMethod : global::Simulators.RunningMethods.RunningMethod
+        {
+            public override void Run(string baseCaseFilePath, List<Run> runs)
+            {
             }
         }
     }

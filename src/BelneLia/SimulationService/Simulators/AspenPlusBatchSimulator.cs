@@ -112,11 +112,11 @@ namespace BelneLia.SimulationService.Simulators
         {
             InteractiveEngine?.Kill();
             // Cancels every outstanding run task so dataflow consumers waiting on them are
-            // released. The batch's own thread may take the last one meanwhile: the empty queue
-            // then throws and is ignored.
+            // released; a simulator that never ran a batch has none. The batch's own thread may
+            // take the last one meanwhile: the empty queue then throws and is ignored.
             try
             {
-                while (RunCompletedTaskCompletionSources.Count > 0)
+                while (RunCompletedTaskCompletionSources?.Count > 0)
                 {
                     RunCompletedTaskCompletionSources.Dequeue().SetCanceled();
                 }

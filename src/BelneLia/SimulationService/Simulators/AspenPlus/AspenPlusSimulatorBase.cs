@@ -108,6 +108,7 @@ namespace BelneLia.SimulationService.Simulators.AspenPlus
         protected override void OnDispose(bool disposing)
         {
             IsDisposed = true;
+            DeleteWorkspaceDirectory();
             lock (SimIdsLock)
             {
                 // Returning the id to the pool on every dispose means a double dispose would
