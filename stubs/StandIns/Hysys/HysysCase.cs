@@ -104,14 +104,10 @@ namespace Belnelia.HYSYS
 
         public void Close(bool saveChanges, object reserved)
         {
-            try
+            if (!Engine.HasExited)
             {
                 Engine.Kill();
                 Engine.WaitForExit();
-            }
-            catch (InvalidOperationException)
-            {
-                // ended already
             }
         }
 

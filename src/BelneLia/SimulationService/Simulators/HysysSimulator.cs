@@ -253,8 +253,8 @@ namespace BelneLia.SimulationService.Simulators
                 output.FixHierarchyReferences();
                 output.CaseType = "Hysys";
                 output.BaseCaseFilePath = this.OriginalBaseCaseName;
-                // The case name is the last segment after a backslash in the engine's full path.
-                output.CaseName = this.hyCase.FullName.Split('\\').Last();
+                // The case name is the file name of the engine's full path.
+                output.CaseName = Path.GetFileName(this.hyCase.FullName);
             }
             catch (JsonSerializationException)
             {
@@ -473,7 +473,11 @@ namespace BelneLia.SimulationService.Simulators
                 // The wait and the release come before the kill check, so a process that exits on
                 // its own is not killed.
                 WaitForSimulatorToClose();
-                Marshal.ReleaseComObject(hyCase);
+                // Only a COM case has a runtime wrapper to release.
+                if (Marshal.IsComObject(hyCase))
+                {
+                    Marshal.ReleaseComObject(hyCase);
+                }
                 hyCase = null;
 
                 if (IsProcessAlive())
