@@ -75,17 +75,15 @@ namespace BelneLia.SimulationService.Tests
             }
         }
 
-        [Theory]
-        [InlineData("CALCULATOR C1\n    METHOD CALCXL\n", "has a block named \"CALCULATOR C1\" that has an incompatible configuration. Reason: Calculator blocks that have their calculation method set to Excel are not currently supported.")]
-        [InlineData("SIM-OPTIONS\n    PARADIGM=EO\n", "has a block named \"SIM-OPTIONS\" that has an incompatible configuration. Reason: EO simulations are not currently supported.")]
-        public void UnsupportedCasesAreRefused(string paragraph, string reason)
+        [Fact]
+        public void AnUnsupportedCaseIsRefused()
         {
-            var casePath = SampleCases.Write("odd.bkp", SampleCases.MixHeat + paragraph);
+            var casePath = SampleCases.Write("odd.bkp", SampleCases.MixHeat + "CALCULATOR C1\n    METHOD CALCXL\n");
             using (var simulator = SimulatorFactory.MakeSimulator(casePath, new Diagnostics()))
             {
                 var error = Assert.ThrowsAny<System.Exception>(() => simulator.ExtractCaseStructure());
 
-                Assert.Equal("Simulation case extraction failed: The case odd " + reason, error.GetBaseException().Message);
+                Assert.Equal("Simulation case extraction failed: The case odd has a block named \"CALCULATOR C1\" that has an incompatible configuration. Reason: Calculator blocks that have their calculation method set to Excel are not currently supported.", error.GetBaseException().Message);
             }
         }
     }

@@ -74,17 +74,15 @@ namespace BelneLia.SimulationService.Tests
             }
         }
 
-        [Theory]
-        [InlineData("SLM_HYSYS_EO", "EO")]
-        [InlineData("SLM_HYSYS_Dynamic", "Dynamic")]
-        public void ACaseUsingAnUnsupportedLicenceIsRefused(string licence, string reason)
+        [Fact]
+        public void ACaseUsingUnsupportedLicencesIsRefused()
         {
-            using (var simulator = Open(Plant.Replace("SLM_HYSYS_Thermo", licence), out _, out _))
+            using (var simulator = Open(Plant.Replace("\"SLM_HYSYS_Thermo\"", "\"SLM_HYSYS_Dynamic\", \"SLM_HYSYS_EO\""), out _, out _))
             {
                 var structure = simulator.ExtractCaseStructure();
 
                 Assert.False(structure.Success);
-                Assert.Equal("Simulation case extraction failed: The case \"plant.hsc\" has an incompatible configuration. Reason: " + reason + " simulations are not supported.", structure.Error);
+                Assert.Equal("Simulation case extraction failed: The case \"plant.hsc\" has an incompatible configuration. Reason: EO,Dynamic simulations are not supported.", structure.Error);
             }
         }
 

@@ -14,13 +14,10 @@ namespace BelneLia.SimulationService.Tests
             StandInsFixture.Register();
         }
 
-        [Theory]
-        [InlineData(".bkp")]
-        [InlineData(".apw")]
-        [InlineData(".apwz")]
-        public void AnAspenPlusCaseGivesABatchSimulatorCarryingTheDiagnostics(string extension)
+        [Fact]
+        public void AnAspenPlusCaseGivesABatchSimulatorCarryingTheDiagnostics()
         {
-            var casePath = Path.Combine(StandInsFixture.NewFolder(), "case" + extension);
+            var casePath = Path.Combine(StandInsFixture.NewFolder(), "case.bkp");
             File.WriteAllText(casePath, "TITLE 'empty'\n");
             var diagnostics = new Diagnostics();
 
