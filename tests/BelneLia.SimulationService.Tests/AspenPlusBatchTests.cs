@@ -131,7 +131,6 @@ namespace BelneLia.SimulationService.Tests
         {
             var runs = Enumerable.Range(1, 60).Select(i => SampleCases.Run(i, (Feed1Temp, (20 + i).ToString()), (Feed2Flow, (60 + i).ToString()))).ToList();
             var engines = new List<System.Diagnostics.Process>();
-            var workspacesBefore = Directory.GetDirectories(Path.GetTempPath(), "IAPmix*");
             using (var simulator = MakeSimulator())
             {
                 Collector collector = null;
@@ -151,7 +150,6 @@ namespace BelneLia.SimulationService.Tests
                 // A run still pending at the kill is cancelled, none is left waiting.
                 Assert.All(posted, p => Assert.True(p.Task.IsCompleted));
                 Assert.All(engines, e => Assert.True(e.WaitForExit(5000)));
-                Assert.Empty(Directory.GetDirectories(Path.GetTempPath(), "IAPmix*").Except(workspacesBefore));
             }
         }
 

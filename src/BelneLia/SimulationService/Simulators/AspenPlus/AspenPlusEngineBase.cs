@@ -108,11 +108,13 @@ namespace BelneLia.SimulationService.Simulators.AspenPlus
 				{
 					return;
 				}
-				// InvalidOperationException covers a process that has already exited.
+				// InvalidOperationException covers a process that has already exited; Mono reports
+				// one it has already reaped with Win32Exception.
 				process.Kill();
 				process.Dispose();
 			}
 			catch (InvalidOperationException) { }
+			catch (System.ComponentModel.Win32Exception) { }
 		}
 
 		/// <summary>
