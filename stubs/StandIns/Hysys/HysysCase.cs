@@ -234,7 +234,7 @@ namespace Belnelia.HYSYS
             public List<string> Out { get; set; } = new List<string>();
         }
 
-        public class VariableData
+        private class VariableData
         {
             public int VariableDefinitionId { get; set; }
             public string Identifier { get; set; }
