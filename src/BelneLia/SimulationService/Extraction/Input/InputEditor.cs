@@ -66,8 +66,8 @@ namespace BelneLia.SimulationService.Extraction.Input
         /// </summary>
         public string ChangeValuesPartialInput(IEnumerable<VariableValue> values)
         {
-            var paragraphNames = values.Where(v => Locations.ContainsKey(v.VariableDefinition.Identifier))
-                                       .Select(v => Locations[v.VariableDefinition.Identifier].ParagraphName);
+            var paragraphNames = new HashSet<string>(values.Where(v => Locations.ContainsKey(v.VariableDefinition.Identifier))
+                                                           .Select(v => Locations[v.VariableDefinition.Identifier].ParagraphName));
             return Write(ChangeValues(FullInput, values).Where(p => paragraphNames.Contains(p.CompleteName)));
         }
 
