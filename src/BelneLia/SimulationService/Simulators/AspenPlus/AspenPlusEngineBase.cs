@@ -108,10 +108,15 @@ namespace BelneLia.SimulationService.Simulators.AspenPlus
 				{
 					return;
 				}
-				// InvalidOperationException covers a process that has already exited; Mono reports
-				// one it has already reaped with Win32Exception.
-				process.Kill();
-				process.Dispose();
+				// The caller's kill and the batch thread's may end the same process at once: one at a
+				// time, so neither disposes it while the other is still killing it. A kill after the
+				// dispose throws InvalidOperationException, as does a process that has already
+				// exited; Mono reports one it has already reaped with Win32Exception.
+				lock (process)
+				{
+					process.Kill();
+					process.Dispose();
+				}
 			}
 			catch (InvalidOperationException) { }
 			catch (System.ComponentModel.Win32Exception) { }
