@@ -19,7 +19,6 @@ namespace BelneLia.SimulationService.Extraction
     {
         private static string EMBEDDED_FILES_DIRECTORY = "Embedded";
         private static object CreationLock = new object();
-        private static object ReturnLock = new object();
         private static Dictionary<Guid, AspenPlusCaseElement> CachedCases = new Dictionary<Guid, AspenPlusCaseElement>();
         private static List<string> CaseExtensions = new List<string> { ".bkp", ".apw" };
         private static List<string> ExcludedExtensions = new List<string> { ".backup" };
@@ -83,8 +82,8 @@ namespace BelneLia.SimulationService.Extraction
         public static AspenPlusCase Create(string baseCaseFilePath, Guid scenarioExecutionRequestId)
         {
             AspenPlusCase newCase;
-            // Creation and Return use different locks, so the shared dictionary can be touched by
-            // both at once.
+            // Creation and Return share one lock, so the shared dictionary is touched by one at a
+            // time.
             lock (CreationLock)
             {
                 if (CachedCases.ContainsKey(scenarioExecutionRequestId))
@@ -117,7 +116,7 @@ namespace BelneLia.SimulationService.Extraction
         public static void Return(AspenPlusCase baseCase)
         {
             var scenarioExecutionRequestId = baseCase.ScenarioExecutionRequestId;
-            lock (ReturnLock)
+            lock (CreationLock)
             {
                 if (scenarioExecutionRequestId != default && CachedCases.ContainsKey(scenarioExecutionRequestId))
                 {
@@ -235,16 +234,20 @@ namespace BelneLia.SimulationService.Extraction
         /// </summary>
         private void DoInputSetupAndRunIfNecessary()
         {
-            if (_InputFile != null && File.Exists(_InputFilePath))
+            // The lock GetEditableInput takes: concurrent callers wait for one setup and run.
+            lock (InputEditor)
             {
-                return;
-            }
+                if (_InputFile != null && File.Exists(_InputFilePath))
+                {
+                    return;
+                }
 
-            HandleIfApwzFile();
-            DoUsingCxsCaseAsync(async cxsCase =>
-            {
-                await DoInputSetupAndRun(cxsCase);
-            }).Wait();
+                HandleIfApwzFile();
+                DoUsingCxsCaseAsync(async cxsCase =>
+                {
+                    await DoInputSetupAndRun(cxsCase);
+                }).Wait();
+            }
         }
 
         /// <summary>
