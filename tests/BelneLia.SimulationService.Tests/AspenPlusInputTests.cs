@@ -1,10 +1,12 @@
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
 using BelneLia.SimulationService.DiagnosticTools;
 using BelneLia.SimulationService.DiagnosticTools.Utils;
 using BelneLia.SimulationService.Entities;
+using BelneLia.SimulationService.Extraction;
 using BelneLia.SimulationService.Extraction.Input;
 using BelneLia.SimulationService.Simulators;
 using Xunit;
@@ -143,6 +145,17 @@ namespace BelneLia.SimulationService.Tests
             Assert.Equal("STREAM FEED1\n    TEMP=44 PRES=2 MASS-FLOW=100\nBLOCK HEAT HEATER\n    PARAM TEMP=120", editor.ChangeValuesPartialInput(values));
             Assert.Equal("STREAM FEED1\n    TEMP=44 PRES=2 MASS-FLOW=100\nBLOCK HEAT HEATER\n    PARAM TEMP=120", editor.ChangeValuesEditInput(values));
             Assert.Equal(SampleCases.MixHeat.Replace("TEMP=25", "TEMP=44").Replace("TEMP=80", "TEMP=120").TrimEnd().Replace("\r", ""), editor.ChangeValuesFullInput(values));
+        }
+
+        [Fact]
+        public void ValuesRedrawnForTheContrastStayWithinAFractionalRange()
+        {
+            var definition = SampleCases.Input(1, @"\Data\Streams\FEED1\Input\TEMP", "2", "1.99", "2.5");
+            var values = Enumerable.Range(0, 5).Select(_ => new VariableValue { VariableDefinition = definition, Value = "2" }).ToList();
+
+            var redrawn = ContrastInputHelper.PrepareVariablesForContrast(values);
+
+            Assert.All(redrawn, v => Assert.InRange(float.Parse(v.Value, CultureInfo.InvariantCulture), 1.99f, 2.5f));
         }
     }
 }

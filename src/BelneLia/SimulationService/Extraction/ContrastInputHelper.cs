@@ -52,13 +52,12 @@ namespace BelneLia.SimulationService.Extraction
                         EnsureNumberIsInRange(ref minVal);
                         EnsureNumberIsInRange(ref maxVal);
 
-                        // Next excludes the upper bound; with min 0 and max 10 it gives 0 to 9,
-                        // plus a fraction from .001 to .998 for float variables.
-                        float result = random.Next((int)minVal, (int)maxVal);
-                        if (isResultFloat)
-                        {
-                            result += random.Next(1, 999) / 1000f;
-                        }
+                        // Next excludes the upper bound; with min 0 and max 10 it gives 0 to 9, and
+                        // thousandths from 0 to 9.999 for float variables, whose fractional minimum
+                        // is rounded up, not cut off.
+                        float result = isResultFloat
+                            ? random.Next((int)Math.Ceiling(minVal * 1000), (int)(maxVal * 1000)) / 1000f
+                            : random.Next((int)minVal, (int)maxVal);
 
                         var contrastedValue = result.ToString(CultureInfo.InvariantCulture);
                         problematicValue.Value = contrastedValue;
