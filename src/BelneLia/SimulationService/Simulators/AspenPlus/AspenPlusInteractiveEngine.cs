@@ -166,7 +166,11 @@ namespace BelneLia.SimulationService.Simulators.AspenPlus
                 }
                 catch(Exception e)
                 {
+                    // Kill clears the recoverable flag, as an explicit kill must; the engine's own
+                    // maximum error report keeps it, so the remaining runs are requeued.
+                    var isFailedButWillRequeue = IsFailedButWillRequeue;
                     this.Kill();
+                    IsFailedButWillRequeue = isFailedButWillRequeue;
                     exitedWithException = true;
                     exceptionMessage = e.Message;
                 }
