@@ -45,7 +45,7 @@ namespace Belnelia.HYSYS
             Flag("Boolean.396", ":MultiCaseConnectivity.0", Connectivity);
             Flag("Boolean.394", ":MultiCaseVars.0", () => VariableValues(Case.Variables));
             Text(":MulticaseCustomExtractionMonikers.0", "");
-            Variables["MulticaseCustomExtraction.0"] = new CaseVariable(() => JsonConvert.SerializeObject(VariableValues(CustomVariables())), null);
+            Variables[":MulticaseCustomExtraction.0"] = new CaseVariable(() => JsonConvert.SerializeObject(VariableValues(CustomVariables())), null);
             Variables[":SpecifyInputVariables.0"] = new CaseVariable(() => "", SpecifyInputs);
         }
 

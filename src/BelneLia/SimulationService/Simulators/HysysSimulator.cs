@@ -40,7 +40,7 @@ namespace BelneLia.SimulationService.Simulators
         private string MulticaseVariableValues_Custom_Extracted
         {
             get; set;
-        } = "MulticaseCustomExtraction.0";
+        } = ":MulticaseCustomExtraction.0";
 
         private string MultiCaseMonikerVariablesValues_Extracted
         {
