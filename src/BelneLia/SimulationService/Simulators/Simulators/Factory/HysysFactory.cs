@@ -129,6 +129,7 @@ namespace BelneLia.SimulationService.Simulators.Simulators.Factory
             // The default value of the extension's class key is a ProgID like
             // "HYSYS.SIMULATIONCASE.<version>"; this throws if the extension is not registered.
             var progId = currentVersionNode.GetValue(null).ToString().ToUpper();
+            currentVersionNode.Dispose();
             var hysysCaseRoot = @"HYSYS.SimulationCase".ToUpper();
             // Skips the root plus its trailing dot, so "HYSYS.SIMULATIONCASE.38.0" yields "38.0".
             string hysysVersion = progId.Substring(hysysCaseRoot.Length + 1);
@@ -169,7 +170,7 @@ namespace BelneLia.SimulationService.Simulators.Simulators.Factory
             object hysysInstance = null;
             
              // Up to three engine processes are started; a process whose COM object is never found
-             // is left running when the next attempt starts.
+             // is ended before the next attempt starts.
              do
               { 
                 aspenProcess = CreateHysysProcess(aspenStartInfo);
@@ -193,6 +194,13 @@ namespace BelneLia.SimulationService.Simulators.Simulators.Factory
                             message = String.Format("Failed acquiring simulator from running object table file:{0}, processid:{1}",
                                                                     tempFile, procId);
                             Console.WriteLine(message);
+                            try
+                            {
+                                aspenProcess.Kill();
+                            }
+                            catch (InvalidOperationException) { }
+                            catch (System.ComponentModel.Win32Exception) { }
+                            aspenProcess.Dispose();
                         }
                     }
                     else
@@ -204,7 +212,7 @@ namespace BelneLia.SimulationService.Simulators.Simulators.Factory
                     remainingRetries--;
                     Thread.Sleep(1000);
                     // On the third failure the last logged message is thrown.
-                    if (remainingRetries == 0)
+                    if (remainingRetries == 0 && hysysInstance == null)
                     {
                         throw new Exception(message);
                     }
