@@ -1,5 +1,5 @@
 using System;
-using System.Collections.Generic;
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using System.Management;
@@ -89,11 +89,22 @@ namespace BelneLia.SimulationService.Simulators.AspenPlus
 					foreach (var o in moc)
 					{
 						var mo = (ManagementBaseObject)o;
-						// Throws if the child has exited between the query and this lookup.
-						var process = Process.GetProcessById(Convert.ToInt32(mo["ProcessID"]));
-						if (!funct(process))
+						Process process;
+						try
 						{
-							return;
+							process = Process.GetProcessById(Convert.ToInt32(mo["ProcessID"]));
+						}
+						catch (ArgumentException)
+						{
+							// The child has exited between the query and this lookup.
+							continue;
+						}
+						using (process)
+						{
+							if (!funct(process))
+							{
+								return;
+							}
 						}
 					}
 				}
@@ -154,7 +165,7 @@ namespace BelneLia.SimulationService.Simulators.AspenPlus
 				try
 				{
 					// A concurrent caller may have added the key first; the duplicate is ignored.
-					_RegPaths.Add(sRegKey, sAspenRootDir);
+					_RegPaths.TryAdd(sRegKey, sAspenRootDir);
 				}
 				catch (ArgumentException)
 				{
@@ -164,6 +175,6 @@ namespace BelneLia.SimulationService.Simulators.AspenPlus
 			return sAspenRootDir;
         }
 
-        private static Dictionary<string, string> _RegPaths { get; set; } = new Dictionary<string, string>();
+        private static ConcurrentDictionary<string, string> _RegPaths { get; set; } = new ConcurrentDictionary<string, string>();
     }
 }

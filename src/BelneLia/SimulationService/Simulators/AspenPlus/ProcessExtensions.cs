@@ -24,9 +24,9 @@ namespace BelneLia.SimulationService.Simulators.AspenPlus
                     return;
                 }
 
-                // SetCanceled throws if the exit already completed the task; cancellation faults
+                // A cancel after the exit completed the task changes nothing; cancellation faults
                 // the await with TaskCanceledException.
-                using (cancellationToken.Register(() => completionSource.SetCanceled()))
+                using (cancellationToken.Register(() => completionSource.TrySetCanceled()))
                 {
                     await completionSource.Task.ConfigureAwait(false);
                 }

@@ -9,8 +9,8 @@ namespace BelneLia.SimulationService.Simulators.RunnningMethods.Pools
     class ObjectPool<T> where T : IDisposable
     {
         /// <summary>
-        /// Counts objects created, including ones never returned; read without locking, so
-        /// concurrent calls can exceed the limit.
+        /// Counts objects created, including ones never returned, and calls that found the limit
+        /// reached; raised before the check, so concurrent calls cannot exceed the limit.
         /// </summary>
         private int Counter;
         
@@ -55,8 +55,7 @@ namespace BelneLia.SimulationService.Simulators.RunnningMethods.Pools
             T item;
             // Creates a new object only when none is free and fewer than the maximum have been
             // made.
-            if (Objects.TryTake(out item) == false && Counter < MaxNumberOfObjects) {
-                System.Threading.Interlocked.Increment(ref Counter);
+            if (Objects.TryTake(out item) == false && System.Threading.Interlocked.Increment(ref Counter) <= MaxNumberOfObjects) {
                 item = Generator();
                 return item;
             } else if (item != null) {
