@@ -20,7 +20,7 @@ namespace BelneLia.SimulationService.Simulators
         private AspenPlusInteractiveEngine InteractiveEngine { get; set; }
         private bool IsSimulationRunning { get; set; }
         private TransformBlock<BatchRun, Result<BatchResult>> RunDataflowBlock { get; set; }
-        private Queue<TaskCompletionSource<Result<BatchResult>>> RunCompletedTaskCompletionSources { get; set; }
+        private Queue<TaskCompletionSource<Result<BatchResult>>> RunCompletedTaskCompletionSources { get; set; } = new Queue<TaskCompletionSource<Result<BatchResult>>>();
 
         private string LocalInputFilePath { get; set; }
         private string SimulatorName { get; set; }
@@ -83,8 +83,11 @@ namespace BelneLia.SimulationService.Simulators
                 // empty queue throws and is ignored.
                 try
                 {
-                    RunCompletedTaskCompletionSources.Dequeue()
-                       .SetResult(Result.Fail(new BatchResult(resultWithErrorInfo.Value.FailedRun), resultWithErrorInfo.Error));
+                    lock (RunCompletedTaskCompletionSources)
+                    {
+                        RunCompletedTaskCompletionSources.Dequeue()
+                           .SetResult(Result.Fail(new BatchResult(resultWithErrorInfo.Value.FailedRun), resultWithErrorInfo.Error));
+                    }
                 }
                 catch (InvalidOperationException) { }
 
@@ -112,13 +115,16 @@ namespace BelneLia.SimulationService.Simulators
         {
             InteractiveEngine?.Kill();
             // Cancels every outstanding run task so dataflow consumers waiting on them are
-            // released; a simulator that never ran a batch has none. The batch's own thread may
-            // take the last one meanwhile: the empty queue then throws and is ignored.
+            // released; a simulator that never ran a batch has none. The batch's own thread takes
+            // them under the same lock, so each is completed once.
             try
             {
-                while (RunCompletedTaskCompletionSources?.Count > 0)
+                lock (RunCompletedTaskCompletionSources)
                 {
-                    RunCompletedTaskCompletionSources.Dequeue().SetCanceled();
+                    while (RunCompletedTaskCompletionSources.Count > 0)
+                    {
+                        RunCompletedTaskCompletionSources.Dequeue().SetCanceled();
+                    }
                 }
             }
             catch (InvalidOperationException) { }
@@ -157,7 +163,10 @@ namespace BelneLia.SimulationService.Simulators
         private void OnIAPRunStarted(object sender, IAPRunStartedEventArgs e)
         {
             var tcs = new TaskCompletionSource<Result<BatchResult>>();
-            RunCompletedTaskCompletionSources.Enqueue(tcs);
+            lock (RunCompletedTaskCompletionSources)
+            {
+                RunCompletedTaskCompletionSources.Enqueue(tcs);
+            }
 
             // The run is posted with its task still pending; the consumer awaits it until
             // OnIAPRunFinished completes it.
@@ -180,7 +189,10 @@ namespace BelneLia.SimulationService.Simulators
             try
             {
                 // An empty queue, for example after Kill, throws and is ignored.
-                RunCompletedTaskCompletionSources.Dequeue().SetResult(result);
+                lock (RunCompletedTaskCompletionSources)
+                {
+                    RunCompletedTaskCompletionSources.Dequeue().SetResult(result);
+                }
             }
             catch (InvalidOperationException) { }
         }
