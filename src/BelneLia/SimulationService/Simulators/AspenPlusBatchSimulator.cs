@@ -117,17 +117,13 @@ namespace BelneLia.SimulationService.Simulators
             // Cancels every outstanding run task so dataflow consumers waiting on them are
             // released; a simulator that never ran a batch has none. The batch's own thread takes
             // them under the same lock, so each is completed once.
-            try
+            lock (RunCompletedTaskCompletionSources)
             {
-                lock (RunCompletedTaskCompletionSources)
+                while (RunCompletedTaskCompletionSources.Count > 0)
                 {
-                    while (RunCompletedTaskCompletionSources.Count > 0)
-                    {
-                        RunCompletedTaskCompletionSources.Dequeue().SetCanceled();
-                    }
+                    RunCompletedTaskCompletionSources.Dequeue().SetCanceled();
                 }
             }
-            catch (InvalidOperationException) { }
             base.Kill();
         }
 

@@ -162,15 +162,8 @@ namespace BelneLia.SimulationService.Simulators.AspenPlus
 				// With an empty version the base key itself is read; a missing value or subkey
 				// throws here.
 				sAspenRootDir = registry32Check.GetValue("asptop").ToString();
-				try
-				{
-					// A concurrent caller may have added the key first; the duplicate is ignored.
-					_RegPaths.TryAdd(sRegKey, sAspenRootDir);
-				}
-				catch (ArgumentException)
-				{
-					//Do nothing
-				}
+				// A concurrent caller may have added the key first; the duplicate is ignored.
+				_RegPaths.TryAdd(sRegKey, sAspenRootDir);
 			}
 			return sAspenRootDir;
         }
