@@ -213,11 +213,11 @@ namespace BelneLia.SimulationService.Simulators
         {
             if (runSuccessful)
             {
-                var runtDir = Path.Combine(WorkspaceDirectory, runId);
-                var newSummaryFile = Path.Combine(runtDir, runId + ".sum");
-                var newAdsFile = Path.Combine(runtDir, runId + ".ads");
+                var runDir = Path.Combine(WorkspaceDirectory, runId);
+                var newSummaryFile = Path.Combine(runDir, runId + ".sum");
+                var newAdsFile = Path.Combine(runDir, runId + ".ads");
 
-                Directory.CreateDirectory(runtDir);
+                Directory.CreateDirectory(runDir);
                 File.Move(summaryFile, newSummaryFile);
                 File.Move(adsFile, newAdsFile);
 
@@ -284,7 +284,7 @@ namespace BelneLia.SimulationService.Simulators
         /// <summary>
         /// The single-run members are not used by the batch simulator and return null.
         /// </summary>
-        public override Result Run(Run er)
+        public override Result Run(Run run)
         {
             return null;
         }

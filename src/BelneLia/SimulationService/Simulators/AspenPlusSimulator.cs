@@ -98,15 +98,15 @@ namespace BelneLia.SimulationService.Simulators
 
             Directory.CreateDirectory(WorkspaceDirectory);
 
-            string inequationsChange;
+            string changedInput;
             var editableInput = BaseCase.GetEditableInput(run);
             // An engine that supports edit runs receives only the changed values, otherwise a
             // complete input file is written.
             if (APEngine.SupportsEditRun)
-            { inequationsChange = editableInput.ChangeValuesEditInput(run.VariableValues); }
+            { changedInput = editableInput.ChangeValuesEditInput(run.VariableValues); }
             else
-            { inequationsChange = editableInput.ChangeValuesFullInput(run.VariableValues); }
-            File.WriteAllText(LocalInputFilePath, inequationsChange);
+            { changedInput = editableInput.ChangeValuesFullInput(run.VariableValues); }
+            File.WriteAllText(LocalInputFilePath, changedInput);
 
             SetupEmbeddedFilesWorkspace(WorkspaceDirectory, out string dloptFile);
         }

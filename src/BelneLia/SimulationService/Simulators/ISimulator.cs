@@ -14,7 +14,7 @@ namespace BelneLia.SimulationService.Simulators
 
         ICollection<VariableDefinition> VariablesToExtract { get; set; }
 
-        Result Run(Entities.Run er);
+        Result Run(Entities.Run run);
 
         Result ExtractVariablesValues();
 

@@ -37,7 +37,7 @@ namespace BelneLia.SimulationService.Simulators
         protected bool RunStarted { get; set; }
         protected bool RunCompleted { get; set; }
 
-        public abstract Result Run(Run er);
+        public abstract Result Run(Run run);
         public abstract Result ExtractVariablesValues();
         public abstract Result ExtractCaseStructure();
         public abstract Result ExtractCaseConnectivity(ref SimulationCase simulationCase);

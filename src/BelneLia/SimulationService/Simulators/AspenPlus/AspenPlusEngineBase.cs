@@ -143,13 +143,13 @@ namespace BelneLia.SimulationService.Simulators.AspenPlus
 				return _RegPaths[sRegKey];
 
 			var sAspenRootDir = string.Empty;
-			var registry32Check = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
-			if (registry32Check == null)
+			var registryKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
+			if (registryKey == null)
 			{
 				return string.Empty;
 			}
 
-			var currVer = registry32Check.OpenSubKey(Path.Combine(sRegKey, "CurVer"));
+			var currVer = registryKey.OpenSubKey(Path.Combine(sRegKey, "CurVer"));
 
 			if (currVer != null)
 			{
@@ -157,11 +157,11 @@ namespace BelneLia.SimulationService.Simulators.AspenPlus
 				if (!string.IsNullOrEmpty(sVersion))
 				{
 					var sRootPath = Path.Combine(sRegKey , sVersion, "aplus");
-					registry32Check = registry32Check.OpenSubKey(sRootPath);
+					registryKey = registryKey.OpenSubKey(sRootPath);
 				}
 				// With an empty version the base key itself is read; a missing value or subkey
 				// throws here.
-				sAspenRootDir = registry32Check.GetValue("asptop").ToString();
+				sAspenRootDir = registryKey.GetValue("asptop").ToString();
 				// A concurrent caller may have added the key first; the duplicate is ignored.
 				_RegPaths.TryAdd(sRegKey, sAspenRootDir);
 			}

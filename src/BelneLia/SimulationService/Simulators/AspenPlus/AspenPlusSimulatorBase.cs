@@ -217,20 +217,20 @@ namespace BelneLia.SimulationService.Simulators.AspenPlus
         {
             var prefix = string.IsNullOrEmpty(currentFlowsheet) ? string.Empty : $"{currentFlowsheet}.";
             var streams = new List<CxsStream>();
-            foreach (var inputBlock in block.InputStreams)
+            foreach (var inputStream in block.InputStreams)
             {
                 streams.Add(new CxsStream()
                 {
-                    Name = $"{prefix}{inputBlock.Name}",
+                    Name = $"{prefix}{inputStream.Name}",
                     IsOutput = false
                 });
             }
 
-            foreach (var inputBlock in block.OutputStreams)
+            foreach (var outputStream in block.OutputStreams)
             {
                 streams.Add(new CxsStream()
                 {
-                    Name = $"{prefix}{inputBlock.Name}",
+                    Name = $"{prefix}{outputStream.Name}",
                     IsOutput = true
                 });
             }
