@@ -34,13 +34,11 @@ namespace Simulators.RunningMethods
                 if (simulator != null)
                     simulator.Kill();
             }
-            ISimulator sim = null;
             // ConcurrentBag has no Clear in .NET Standard 2.0, so items are taken out one by one.
             while (AllSimulatorsCreated.Count > 0)
             {
-                AllSimulatorsCreated.TryTake(out sim);
+                AllSimulatorsCreated.TryTake(out _);
             }
-            sim = null;
 
         }
 

@@ -121,9 +121,8 @@ namespace BelneLia.SimulationService.Extraction
                 if (scenarioExecutionRequestId != default && CachedCases.ContainsKey(scenarioExecutionRequestId))
                 {
                     var caseElement = CachedCases[scenarioExecutionRequestId];
-                    var number = caseElement.Count - 1;
-                    caseElement.Count = number;
-                    if (number <= 0)
+                    caseElement.Count -= 1;
+                    if (caseElement.Count <= 0)
                     {
                         CachedCases.Remove(scenarioExecutionRequestId);
                     }
@@ -313,8 +312,7 @@ namespace BelneLia.SimulationService.Extraction
                     licErrorFeatures.Add("SLM_" + licenseFeatures.First());
             }
 
-            var licencesData = string.Join<string>(",", licErrorFeatures.ToArray());
-            return licencesData;
+            return string.Join(",", licErrorFeatures);
         }
 
         /// <summary>

@@ -59,8 +59,7 @@ namespace BelneLia.SimulationService.Extraction
                             ? random.Next((int)Math.Ceiling(minVal * 1000), (int)(maxVal * 1000)) / 1000f
                             : random.Next((int)minVal, (int)maxVal);
 
-                        var contrastedValue = result.ToString(CultureInfo.InvariantCulture);
-                        problematicValue.Value = contrastedValue;
+                        problematicValue.Value = result.ToString(CultureInfo.InvariantCulture);
                         problemStilExistsForCurrentValue = IsVarValueProblematicForContrast(problematicValue, allRunValues);
                     } while (problemStilExistsForCurrentValue);
                     finalOutputs.Add(problematicValue);

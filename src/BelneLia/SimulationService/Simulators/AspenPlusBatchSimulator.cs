@@ -42,9 +42,7 @@ namespace BelneLia.SimulationService.Simulators
 
                 var maxAllowedRuns = (int)Math.Floor(500d / inputFileRuntimeFactor);
 
-                var maxRunsPerBatchSim = Math.Min(maxAllowedRuns, 25);
-
-                return maxRunsPerBatchSim;
+                return Math.Min(maxAllowedRuns, 25);
             }
         }
 
@@ -146,8 +144,7 @@ namespace BelneLia.SimulationService.Simulators
 
         private void OnIAPExecutionFinished(object sender, IAPExecutionEventArgs e)
         {
-            var processId = e.ProcessId;
-            Diagnostics?.StopTrackingForProcessId(processId);
+            Diagnostics?.StopTrackingForProcessId(e.ProcessId);
             ProcessId = -1;
             IsSimulationRunning = false;
         }

@@ -554,12 +554,9 @@ namespace BelneLia.SimulationService.Simulators
 
         protected Process GetSimulatorProcess()
         {
-            Process[] p = Process.GetProcesses();
-            var simulatorProcess = new Process();
             // The process is looked up by the ProcessId stored in the base class. If no process
             // matches, the result is null.
-            simulatorProcess = p.FirstOrDefault(pr => pr.Id == ProcessId);
-            return simulatorProcess;
+            return Process.GetProcesses().FirstOrDefault(pr => pr.Id == ProcessId);
         }
 
         protected bool ChangeValue(object bdVariable, string newValue, string typeNewValue)

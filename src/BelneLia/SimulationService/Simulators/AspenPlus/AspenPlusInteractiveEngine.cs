@@ -83,8 +83,7 @@ namespace BelneLia.SimulationService.Simulators.AspenPlus
             // The path is passed by ref because an existing script file makes the method pick a
             // new numbered name.
             CreateScriptFile(ref scriptFilePath, inputEditor, runs);
-            var result = await StartIAPRun(inputFilePath, scriptFilePath, dloptFilePath);
-            return result;
+            return await StartIAPRun(inputFilePath, scriptFilePath, dloptFilePath);
         }
 
         public bool IsAspenPlusEngineRegistered()
@@ -295,8 +294,7 @@ namespace BelneLia.SimulationService.Simulators.AspenPlus
 
         private void HandleOutputReceived(object sender, DataReceivedEventArgs e)
         {
-            var outputLine = e.Data;
-            ProcessOutputLine(outputLine);
+            ProcessOutputLine(e.Data);
         }
 
         private void ProcessOutputLine(string outputLine)

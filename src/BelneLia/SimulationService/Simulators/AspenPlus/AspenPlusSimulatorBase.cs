@@ -235,14 +235,12 @@ namespace BelneLia.SimulationService.Simulators.AspenPlus
                 });
             }
 
-            var conectivity = new SimulationObjectsTreeConectivity
+            return new SimulationObjectsTreeConectivity
             {
                 ParentFlowsheet = currentFlowsheet,
                 Streams = streams,
                 Name = $"{prefix}{block.Name}"
             };
-
-            return conectivity;
         }
     }
 

@@ -134,7 +134,7 @@ namespace BelneLia.SimulationService.Simulators.Simulators.Factory
             // Skips the root plus its trailing dot, so "HYSYS.SIMULATIONCASE.38.0" yields "38.0".
             string hysysVersion = progId.Substring(hysysCaseRoot.Length + 1);
             Type hysysType = GetHysysType(hysysVersion);
-            string hysysexePath = @Path.Combine(GetAspenHYSYSRoot(hysysVersion), "hysysengine.exe");
+            string hysysexePath = Path.Combine(GetAspenHYSYSRoot(hysysVersion), "hysysengine.exe");
             if (!File.Exists(hysysexePath))
             {
                 throw new FileNotFoundException("Hysys Engine not found in: " + hysysexePath);
