@@ -27,8 +27,8 @@ namespace BelneLia.SimulationService.Simulators
 
         /// <summary>
         /// Batch size scales inversely with flowsheet size and is capped at 25. Example: 50 unit
-        /// ops give a factor of 4.0, 500 / 4.0 = 125, so the cap of 25 applies; 400 unit ops give
-        /// 32 / 500 = 15 runs.
+        /// ops give a factor of 4.0, 500 / 4.0 = 125, so the cap of 25 applies; 400 unit ops give a
+        /// factor of 32.0, 500 / 32.0 = 15 runs.
         /// </summary>
         public int MaxRunsPerBatchSim
         {
