@@ -9,9 +9,9 @@ using Xunit;
 
 namespace BelneLia.SimulationService.Tests
 {
-    public class AspenPlusCaseJobsTests
+    public class AspenPlusCaseTests
     {
-        public AspenPlusCaseJobsTests()
+        public AspenPlusCaseTests()
         {
             StandInsFixture.Register();
         }
