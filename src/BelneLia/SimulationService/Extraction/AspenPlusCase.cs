@@ -323,7 +323,7 @@ namespace BelneLia.SimulationService.Extraction
         {
             string caseName = Path.ChangeExtension(CaseFilePath, null);
             string inputFileName = Path.ChangeExtension(caseName, "inp");
-            if (cxsCase is object)
+            if (cxsCase != null)
             {
                 try
                 {
